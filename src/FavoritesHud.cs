@@ -315,7 +315,7 @@ namespace CraftFavorites
                     // Shifting by π moves the range from −π..π to 0..2π, so sector indices are
                     // non-negative.
                     float angle = Mathf.Atan2(dy, dx) + Mathf.PI; // 0..2PI
-                    float seg = angle / (2f * Mathf.PI) * 10f;    // 10 секторов = 5 лучей
+                    float seg = angle / (2f * Mathf.PI) * 5f;     // 5 секторов = 5 лучей
                     // The fractional position within a sector maps to 0 at its middle and to 1 at
                     // its edges. The radius is interpolated from the outer to the inner value,
                     // which forms 5 points and 5 notches.
