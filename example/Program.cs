@@ -83,7 +83,7 @@ public static class Host
         for (int i = 0; i < root.childCount; i++) yield return root.GetChild(i);
     }
 
-    private static IEnumerable<TMP_Text> Texts(Transform t) =>
+    public static IEnumerable<TMP_Text> Texts(Transform t) =>
         Enumerable.Range(0, t.childCount).SelectMany(i => Texts(t.GetChild(i))).Prepend(t.GetComponent<TMP_Text>()).Where(text => text != null);
 
     private static void Run(string[] a)
