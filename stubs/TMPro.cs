@@ -6,7 +6,7 @@ namespace TMPro
 {
     public class TMP_FontAsset : Object { }
 
-    public enum FontStyles { Normal, Bold, Italic }
+    public enum FontStyles { Normal, Bold }
 
     public class TMP_Text : Graphic
     {
