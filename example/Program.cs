@@ -74,8 +74,12 @@ public static class Host
         for (float t = 0f; t < seconds; t += Step) Frame();
     }
 
-    public static Transform Row(string name) =>
-        Rows().FirstOrDefault(row => Items.ContainsKey(name) && row.Find("name").GetComponent<TMP_Text>().text == Localization.instance.Localize(Items[name].m_itemData.m_shared.m_name));
+    public static Transform Row(string name)
+    {
+        if (!Items.TryGetValue(name, out ItemDrop item)) return null;
+        string label = Localization.instance.Localize(item.m_itemData.m_shared.m_name);
+        return Rows().FirstOrDefault(row => row.Find("name").GetComponent<TMP_Text>().text == label);
+    }
 
     public static IEnumerable<Transform> Rows()
     {
