@@ -51,7 +51,7 @@ namespace CraftFavorites
 
             List<string> favs = Favorites.All();
             // The joined string is compared so blocks are rebuilt only when the favourite set or
-            // its order changes; counts refresh on every poll.
+            // its order changes, or while ObjectDB is missing; counts refresh on every poll.
             string sig = string.Join("|", favs);
             if (sig != _lastFavs)
             {
@@ -128,8 +128,9 @@ namespace CraftFavorites
             foreach (BlockRef b in _blocks) Destroy(b.Go);
             _blocks.Clear();
 
+            // Without ObjectDB no block is built; the signature is forgotten so the next poll tries again.
             ObjectDB db = ObjectDB.instance;
-            if (db == null) return;
+            if (db == null) { _lastFavs = null; return; }
 
             float s = Scale;
             foreach (var key in favs)

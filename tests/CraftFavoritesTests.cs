@@ -89,8 +89,11 @@ public class CraftFavoritesTests
     public void Hud_ABlockPerFavourite_WithCountsAndColours_StackedFromTheTopOffset()
     {
         Open();
-        Click("Arrow");
-        Click("Club");
+        // favourites stored while the world's recipes are not there yet get their blocks once they are
+        ObjectDB db = ObjectDB.instance;
+        ObjectDB.instance = null;
+        try { Host.Wait(0.6f); Click("Arrow"); Click("Club"); Host.Wait(0.6f); }
+        finally { ObjectDB.instance = db; }
         Host.Wait(0.6f);
         RectTransform[] blocks = Blocks();
         Assert.Equal(new[] { "FavBlock_Arrow", "FavBlock_Club" }, blocks.Select(b => b.gameObject.name));
